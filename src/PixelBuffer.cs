@@ -199,8 +199,8 @@ namespace EldaLio.VNCViewerControl
         /// <summary>
         /// Unpacks a 5-5-5 value (red in bits 10-14, green 5-9, blue 0-4) and scales each 0..31
         /// channel to 0..255. For example, 0x7FFF gives 31 in each channel, and the result is
-        /// 0xFFFFFF00. Blue goes in the top byte and the low byte is always 0, so writing the bytes
-        /// high to low stores B, G, R, 0.
+        /// 0xFFFFFFFF. Blue goes in the top byte and the low byte is always 0xFF, so writing the
+        /// bytes high to low stores B, G, R, 0xFF (Mono's GDI+ treats the fourth byte as alpha).
         /// </summary>
         public static uint convertRGB16to32(ushort a16)
         {
@@ -212,7 +212,7 @@ namespace EldaLio.VNCViewerControl
             r = (r * 0xFF) / 31;
             // Callers write these bytes from the highest down, which is the B, G, R, X memory
             // order of a 32bpp GDI+ bitmap.
-            return (b << 24) | (g << 16) | (r << 8);
+            return (b << 24) | (g << 16) | (r << 8) | 0xFF;
         }
         public static IDictionary<ViewerPixelFormat, VNCPixelFormat> SupportedPixelFormats
         {
@@ -289,8 +289,8 @@ namespace EldaLio.VNCViewerControl
                 throw new ArgumentException("Pixel data is too short for the rectangle", "pixelData");
             }
 
-            BitmapData data = bitmap.LockBits(rectangle, ImageLockMode.WriteOnly, bitmap.PixelFormat);
-            byte* bitmapData = (byte*)data.Scan0.ToPointer();
+            BitmapData data;
+            byte* bitmapData = LockRectangle(bitmap, rectangle, ImageLockMode.WriteOnly, out data);
 
             int j = 0;
             fixed (byte* pixelData16 = &pixelData[0])
@@ -380,10 +380,9 @@ namespace EldaLio.VNCViewerControl
             int i = 0;
             // The source is locked with the destination's (possibly rotated) size so both passes
             // cover the same rows and columns.
-            BitmapData data = bitmap.LockBits(new Rectangle(rectSourceRequested.Location, destination.Size),
-                                              ImageLockMode.ReadOnly, bitmap.PixelFormat);
-
-            byte* bitmapData = (byte*)data.Scan0.ToPointer();
+            BitmapData data;
+            byte* bitmapData = LockRectangle(bitmap, new Rectangle(rectSourceRequested.Location, destination.Size),
+                                             ImageLockMode.ReadOnly, out data);
             fixed (byte* dataPtr = &bytes[0])
             {
                 for(int j = 0; j < destination.Height; j++)
@@ -396,8 +395,7 @@ namespace EldaLio.VNCViewerControl
                 }
             }
             bitmap.UnlockBits(data);
-            data = bitmap.LockBits(destination, ImageLockMode.WriteOnly, bitmap.PixelFormat);
-            bitmapData = (byte*)data.Scan0.ToPointer();
+            bitmapData = LockRectangle(bitmap, destination, ImageLockMode.WriteOnly, out data);
             i = 0;
             fixed (byte* dataPtr = &bytes[0])
             {
@@ -414,6 +412,17 @@ namespace EldaLio.VNCViewerControl
 
             // This may have changed the frame-buffer
             control.InvalidateServerDesktop(rectDestinationRequested);
+        }
+        /// <summary>
+        /// Locks the bitmap from its origin to the rectangle's far corner and returns the address of
+        /// the rectangle's first pixel. Mono's GDI+ copies a locked area over the bitmap's top-left
+        /// corner as well, which is harmless only for an area that starts there.
+        /// </summary>
+        private static unsafe byte* LockRectangle(Bitmap bitmap, Rectangle rectangle, ImageLockMode mode, out BitmapData data)
+        {
+            data = bitmap.LockBits(Rectangle.FromLTRB(0, 0, rectangle.Right, rectangle.Bottom), mode, bitmap.PixelFormat);
+            return (byte*)data.Scan0.ToPointer() + rectangle.Y * data.Stride
+                   + rectangle.X * (Image.GetPixelFormatSize(bitmap.PixelFormat) / 8);
         }
         /// <summary>
         /// Fills the rectangle with one pixel value, given in source bytes.
@@ -452,8 +461,8 @@ namespace EldaLio.VNCViewerControl
                 throw new ArgumentException("Pixel value is too short for the pixel format", "pixel");
             }
 
-            BitmapData data = bitmap.LockBits(rectangle, ImageLockMode.WriteOnly, bitmap.PixelFormat);
-            byte* bitmapData = (byte*)data.Scan0.ToPointer();
+            BitmapData data;
+            byte* bitmapData = LockRectangle(bitmap, rectangle, ImageLockMode.WriteOnly, out data);
             int rowLength = rectangle.Width * bytesPerPixel;
             fixed (byte* pixelPtr = &pixel[0])
             {
