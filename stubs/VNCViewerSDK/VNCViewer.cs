@@ -49,7 +49,6 @@ namespace EldaLio.VNCViewerSDK
         private Thread reader;
         // The synchronization context of the thread that called Start.
         private SynchronizationContext context;
-        private int rectanglesRaised;
         private TcpClient client;
         private volatile bool stopping;
         // Set from ServerInit to the end of the connection.
@@ -362,6 +361,7 @@ namespace EldaLio.VNCViewerSDK
             if (statusHandler != null)
             {
                 statusHandler(this, VNCViewerStatus.Connected, "");
+                Pace();
             }
 
             output.WriteByte((byte)(shared ? 1 : 0));
@@ -378,6 +378,7 @@ namespace EldaLio.VNCViewerSDK
             if (handler != null)
             {
                 handler(this, size, desktopName, nativePixelFormat);
+                Pace();
             }
 
             lock (sync)
@@ -406,6 +407,7 @@ namespace EldaLio.VNCViewerSDK
                     RequestUpdate(false);
                 }
             }
+            Pace();
         }
 
         private void ReadMessage(Stream input)
@@ -432,6 +434,7 @@ namespace EldaLio.VNCViewerSDK
                     if (colorMapHandler != null)
                     {
                         colorMapHandler(this, (Color[])colorMap.Clone());
+                        Pace();
                     }
                     break;
                 case 2:
@@ -444,6 +447,7 @@ namespace EldaLio.VNCViewerSDK
                     if (cutTextHandler != null)
                     {
                         cutTextHandler(this, text);
+                        Pace();
                     }
                     break;
                 default:
@@ -520,6 +524,7 @@ namespace EldaLio.VNCViewerSDK
                         if (resizeHandler != null)
                         {
                             resizeHandler(this, rectangle.Size);
+                            Pace();
                         }
                         continue;
                     case encodingQEMUKeyEvent:
@@ -551,6 +556,7 @@ namespace EldaLio.VNCViewerSDK
                     }
                 }
             }
+            Pace();
         }
 
         /// <summary>
@@ -619,13 +625,14 @@ namespace EldaLio.VNCViewerSDK
         }
 
         /// <summary>
-        /// Waits, every few rectangles, until the thread that called Start has handled what was
-        /// posted to it so far. Mono's Windows Forms mixes up the order of messages posted from
-        /// another thread once more than ten of them wait, and the control posts one a rectangle.
+        /// Waits until the thread that called Start has handled what was posted to it so far;
+        /// called on the reader thread after each event. The control posts every event to that
+        /// thread, and Mono's Windows Forms can mix up the order of messages posted from another
+        /// thread when many of them wait.
         /// </summary>
         private void Pace()
         {
-            if (context == null || ++rectanglesRaised % 4 != 0)
+            if (context == null)
             {
                 return;
             }
