@@ -322,8 +322,10 @@ namespace EldaLio.VNCViewerControl
         base.OnMouseMove(e);
 
         // In relative mode every move is sent because the cursor is recentred each time and the
-        // location may repeat; otherwise duplicate locations are skipped.
-        if (VNCViewerControl.relativePointerMode || (lastMouseLocation != e.Location))
+        // location may repeat, except a move to the centre itself: it carries no offset, and Mono
+        // reports each recentring more than once. Otherwise duplicate locations are skipped.
+        if (VNCViewerControl.relativePointerMode ? e.Location != new Point(Width / 2, Height / 2)
+                                                 : lastMouseLocation != e.Location)
         {
           Point newLocation = GetCursorLocation(e.Location);
 

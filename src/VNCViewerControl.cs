@@ -652,6 +652,8 @@ namespace EldaLio.VNCViewerControl
 
         private void Cleanup()
         {
+            // The key filter goes with the control, also when a picture box still exists.
+            Application.RemoveMessageFilter(filter);
             if (viewer != null)
             {
                 this.viewer.OnStatusCallback -= new VNCViewerStatusCallbackHandler(StatusCallback);

@@ -54,8 +54,9 @@ namespace EldaLio.VNCViewerSDK
         // Set from ServerInit to the end of the connection.
         private NetworkStream stream;
         private VNCPixelFormat pixelFormat;
-        // The format given to SetPixelFormat and not yet sent to the server.
-        private VNCPixelFormat pendingPixelFormat;
+        // The format given to SetPixelFormat, and whether this connection has yet to send it.
+        private VNCPixelFormat requestedPixelFormat;
+        private bool pixelFormatPending;
         private bool updateRequested;
         // A non-incremental request is unanswered until an update covers the desktop's origin.
         private bool fullUpdateRequested;
@@ -128,7 +129,8 @@ namespace EldaLio.VNCViewerSDK
         {
             lock (sync)
             {
-                pendingPixelFormat = pixelFormat;
+                requestedPixelFormat = pixelFormat;
+                pixelFormatPending = true;
                 if (stream == null)
                 {
                     return;
@@ -384,6 +386,7 @@ namespace EldaLio.VNCViewerSDK
             lock (sync)
             {
                 stream = output;
+                pixelFormatPending = requestedPixelFormat != null;
                 List<int> encodings = new List<int> { encodingCopyRect, encodingRRE, encodingRaw,
                                                       encodingDesktopSize, encodingQEMUKeyEvent };
                 if (parameters["UseLocalCursor"] != "0")
@@ -398,7 +401,7 @@ namespace EldaLio.VNCViewerSDK
                     PutU32(message, 4 + 4 * i, (uint)encodings[i]);
                 }
                 Write(message);
-                if (pendingPixelFormat != null)
+                if (pixelFormatPending)
                 {
                     SendPixelFormat();
                 }
@@ -546,7 +549,7 @@ namespace EldaLio.VNCViewerSDK
                 updateRequested = fullUpdateRequested;
                 if (!updateRequested)
                 {
-                    if (pendingPixelFormat != null)
+                    if (pixelFormatPending)
                     {
                         SendPixelFormat();
                     }
@@ -560,13 +563,13 @@ namespace EldaLio.VNCViewerSDK
         }
 
         /// <summary>
-        /// Sends the pending pixel format, reports it, and asks for the whole desktop in it.
+        /// Sends the requested pixel format, reports it, and asks for the whole desktop in it.
         /// Called with the lock held and no update request outstanding.
         /// </summary>
         private void SendPixelFormat()
         {
-            VNCPixelFormat format = pendingPixelFormat;
-            pendingPixelFormat = null;
+            VNCPixelFormat format = requestedPixelFormat;
+            pixelFormatPending = false;
             pixelFormat = format;
             byte[] message = new byte[20];
             message[4] = (byte)format.bitsPerPixel;
