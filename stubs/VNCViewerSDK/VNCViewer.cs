@@ -321,6 +321,7 @@ namespace EldaLio.VNCViewerSDK
                 }
                 client = null;
                 stream = null;
+                updateRequested = fullUpdateRequested = false;
                 desktopSize = Size.Empty;
                 qemuKeyEvents = false;
             }
