@@ -199,8 +199,8 @@ namespace EldaLio.VNCViewerControl
         /// <summary>
         /// Unpacks a 5-5-5 value (red in bits 10-14, green 5-9, blue 0-4) and scales each 0..31
         /// channel to 0..255. For example, 0x7FFF gives 31 in each channel, and the result is
-        /// 0xFFFFFFFF. Blue goes in the top byte and the low byte is always 0xFF, so writing the
-        /// bytes high to low stores B, G, R, 0xFF (Mono's GDI+ treats the fourth byte as alpha).
+        /// 0xFFFFFF00. Blue goes in the top byte and the low byte is always 0, so writing the bytes
+        /// high to low stores B, G, R, 0.
         /// </summary>
         public static uint convertRGB16to32(ushort a16)
         {
@@ -212,7 +212,7 @@ namespace EldaLio.VNCViewerControl
             r = (r * 0xFF) / 31;
             // Callers write these bytes from the highest down, which is the B, G, R, X memory
             // order of a 32bpp GDI+ bitmap.
-            return (b << 24) | (g << 16) | (r << 8) | 0xFF;
+            return (b << 24) | (g << 16) | (r << 8);
         }
         public static IDictionary<ViewerPixelFormat, VNCPixelFormat> SupportedPixelFormats
         {

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
+using System.Drawing.Drawing2D;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -53,9 +54,19 @@ namespace EldaLio.VNCViewerControl.Tests
             get { return Control.Controls.OfType<PictureBox>().FirstOrDefault(); }
         }
 
+        /// <summary>
+        /// A pixel of the picture's image as it is painted, over white.
+        /// </summary>
         public Color Pixel(int x, int y)
         {
-            return ((Bitmap)Picture.Image).GetPixel(x, y);
+            using (Bitmap shown = new Bitmap(1, 1))
+            using (Graphics graphics = Graphics.FromImage(shown))
+            {
+                graphics.Clear(Color.White);
+                graphics.InterpolationMode = InterpolationMode.NearestNeighbor;
+                graphics.DrawImage(Picture.Image, new Rectangle(0, 0, 1, 1), new Rectangle(x, y, 1, 1), GraphicsUnit.Pixel);
+                return shown.GetPixel(0, 0);
+            }
         }
 
         public bool HasStatus(string text)
