@@ -16,7 +16,7 @@ namespace EldaLio.VNCViewerControl.Tests
             Xvnc.Run("xsetroot", "-solid red");
             using (ViewerForm viewer = new ViewerForm())
             {
-                // ":91" names no host, so localhost is used.
+                // The display, such as ":1", names no host, so localhost is used.
                 viewer.Control.Connect(Xvnc.Display);
                 Assert.True(viewer.Wait(() => viewer.Picture != null && Xvnc.Near(viewer.Pixel(100, 100), Color.Red)));
                 Xvnc.Run("xsetroot", "-solid blue");

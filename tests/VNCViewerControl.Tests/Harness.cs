@@ -140,7 +140,7 @@ namespace EldaLio.VNCViewerControl.Tests
     /// </summary>
     internal static class Xvnc
     {
-        public static readonly string Display = Environment.GetEnvironmentVariable("TEST_XVNC_DISPLAY") ?? ":91";
+        public static readonly string Display = Environment.GetEnvironmentVariable("TEST_XVNC_DISPLAY");
 
         /// <summary>
         /// Runs an X client such as xsetroot against the server's display.
