@@ -14,19 +14,11 @@ namespace EldaLio.VNCViewerControl.Tests
     /// </summary>
     public class DesktopTests
     {
-        private static ViewerForm Connect(string server)
-        {
-            ViewerForm viewer = new ViewerForm();
-            viewer.Control.Connect(server);
-            Assert.True(viewer.Wait(() => viewer.Picture != null));
-            return viewer;
-        }
-
         [Fact]
         public void ClipboardTextGoesBothWays()
         {
             using (Peer peer = new Peer())
-            using (ViewerForm viewer = Connect(peer.Name))
+            using (ViewerForm viewer = ViewerForm.Connected(peer.Name))
             {
                 Clipboard.SetText("Grüße");
                 viewer.Control.CheckLocalClipboard();
@@ -46,7 +38,7 @@ namespace EldaLio.VNCViewerControl.Tests
         public void RotationTurnsThePictureItsUpdatesAndThePointer()
         {
             using (Peer peer = new Peer(40, 30))
-            using (ViewerForm viewer = Connect(peer.Name))
+            using (ViewerForm viewer = ViewerForm.Connected(peer.Name))
             {
                 peer.Update(Peer.Raw(new Rectangle(0, 0, 40, 30), Color.Blue), Peer.Raw(new Rectangle(0, 0, 4, 2), Color.Red));
                 Assert.True(viewer.Wait(() => viewer.Pixel(3, 1).ToArgb() == Color.Red.ToArgb()));
@@ -115,7 +107,7 @@ namespace EldaLio.VNCViewerControl.Tests
         public void AnUnsupportedFormatThrowsAndKeepsTheCurrentOne()
         {
             using (Peer peer = new Peer())
-            using (ViewerForm viewer = Connect(peer.Name))
+            using (ViewerForm viewer = ViewerForm.Connected(peer.Name))
             {
                 Assert.Throws<UnsupportedPixelFormatException>(() => viewer.Control.SetPixelFormat(ViewerPixelFormat.k16bpp565));
                 viewer.Pump(300);
@@ -128,7 +120,7 @@ namespace EldaLio.VNCViewerControl.Tests
         public void ParametersAndPropertiesComeFromTheViewer()
         {
             using (Peer peer = new Peer(40, 30))
-            using (ViewerForm viewer = Connect(peer.Name))
+            using (ViewerForm viewer = ViewerForm.Connected(peer.Name))
             {
                 Assert.Same(viewer.Control.Viewer, viewer.Control.ViewerEvents);
                 viewer.Control.SetParameter("Quality", "high");

@@ -27,10 +27,8 @@ namespace EldaLio.VNCViewerControl.Tests
         [Fact]
         public void CentresTheDesktopWhenItFitsAndScalesItWhenNot()
         {
-            using (ViewerForm viewer = new ViewerForm(1000, 700))
+            using (ViewerForm viewer = ViewerForm.Connected(Xvnc.Display))
             {
-                viewer.Control.Connect(Xvnc.Display);
-                Assert.True(viewer.Wait(() => viewer.Picture != null));
                 Assert.Equal(new Rectangle(100, 50, 800, 600), viewer.Picture.Bounds);
                 Assert.Equal(PictureBoxSizeMode.Normal, viewer.Picture.SizeMode);
 
@@ -49,10 +47,8 @@ namespace EldaLio.VNCViewerControl.Tests
         public void DrawsRawCopiedAndFilledRectangles()
         {
             using (Peer peer = new Peer(40, 30))
-            using (ViewerForm viewer = new ViewerForm())
+            using (ViewerForm viewer = ViewerForm.Connected(peer.Name))
             {
-                viewer.Control.Connect(peer.Name);
-                Assert.True(viewer.Wait(() => viewer.Picture != null));
                 peer.Update(Peer.Raw(new Rectangle(0, 0, 4, 4), Color.Red),
                             Peer.Fill(new Rectangle(8, 0, 8, 8), Color.Lime, new Rectangle(2, 2, 2, 2), Color.Blue),
                             Peer.Copy(new Rectangle(20, 10, 4, 4), new Point(0, 0)));
@@ -69,10 +65,8 @@ namespace EldaLio.VNCViewerControl.Tests
         public void DisconnectingRemovesThePictureAndIsReported()
         {
             using (Peer peer = new Peer())
-            using (ViewerForm viewer = new ViewerForm())
+            using (ViewerForm viewer = ViewerForm.Connected(peer.Name))
             {
-                viewer.Control.Connect(peer.Name);
-                Assert.True(viewer.Wait(() => viewer.Picture != null));
                 viewer.Control.Disconnect();
                 Assert.True(viewer.Wait(() => viewer.Picture == null && viewer.HasStatus("Disconnected: Stopped")));
 

@@ -13,6 +13,7 @@ using System.Threading;
 using System.Windows.Forms;
 
 using EldaLio.VNCViewerControl;
+using Xunit;
 
 namespace EldaLio.VNCViewerControl.Tests
 {
@@ -44,6 +45,17 @@ namespace EldaLio.VNCViewerControl.Tests
             };
             Form.Show();
             Wait(() => Control.IsHandleCreated);
+        }
+
+        /// <summary>
+        /// A form whose control has connected to the server and shows its desktop.
+        /// </summary>
+        public static ViewerForm Connected(string server, int width = 1000, int height = 700)
+        {
+            ViewerForm viewer = new ViewerForm(width, height);
+            viewer.Control.Connect(server);
+            Assert.True(viewer.Wait(() => viewer.Picture != null));
+            return viewer;
         }
 
         /// <summary>
