@@ -388,7 +388,7 @@ namespace EldaLio.VNCViewerSDK
             {
                 stream = output;
                 pixelFormatPending = requestedPixelFormat != null;
-                List<int> encodings = new List<int> { encodingCopyRect, encodingRRE, encodingRaw,
+                List<int> encodings = new List<int> { encodingCopyRect, encodingRaw, encodingRRE,
                                                       encodingDesktopSize, encodingQEMUKeyEvent };
                 if (parameters["UseLocalCursor"] != "0")
                 {

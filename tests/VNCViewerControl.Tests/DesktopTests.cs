@@ -127,7 +127,7 @@ namespace EldaLio.VNCViewerControl.Tests
                 Assert.Equal("high", viewer.Control.GetParameter("Quality"));
                 // The control leaves the cursor to the server, so no cursor encoding is asked for.
                 Assert.Equal("0", viewer.Control.GetParameter("UseLocalCursor"));
-                Assert.Equal(Peer.Bytes(0, 0, 5, 0, 0, 0, 1, 0, 0, 0, 2, 0, 0, 0, 0, 255, 255, 255, 0x21, 255, 255, 254, 0xFE),
+                Assert.Equal(Peer.Bytes(0, 0, 5, 0, 0, 0, 1, 0, 0, 0, 0, 0, 0, 0, 2, 255, 255, 255, 0x21, 255, 255, 254, 0xFE),
                              peer.Messages(2).Single());
 
                 Assert.Equal(40, viewer.Control.GetProperty(VNCViewerProperty.DesktopWidth));
