@@ -99,10 +99,9 @@ namespace EldaLio.VNCViewerControl.Tests
         public void FollowsTheServersDesktopSize()
         {
             Xvnc.Run("xsetroot", "-solid \"#00FF00\"");
-            using (ViewerForm viewer = new ViewerForm(1100, 850))
+            using (ViewerForm viewer = ViewerForm.Connected(Xvnc.Display, 1100, 850))
             {
-                viewer.Control.Connect(Xvnc.Display);
-                Assert.True(viewer.Wait(() => viewer.Picture != null && Xvnc.Near(viewer.Pixel(700, 500), Color.Lime)));
+                Assert.True(viewer.Wait(() => Xvnc.Near(viewer.Pixel(700, 500), Color.Lime)));
                 try
                 {
                     Xvnc.Run("xrandr", "-s 1024x768");
@@ -121,10 +120,9 @@ namespace EldaLio.VNCViewerControl.Tests
         public void DisabledUpdatesLeaveThePictureUntilItIsRefreshed()
         {
             Xvnc.Run("xsetroot", "-solid red");
-            using (ViewerForm viewer = new ViewerForm())
+            using (ViewerForm viewer = ViewerForm.Connected(Xvnc.Display))
             {
-                viewer.Control.Connect(Xvnc.Display);
-                Assert.True(viewer.Wait(() => viewer.Picture != null && Xvnc.Near(viewer.Pixel(100, 100), Color.Red)));
+                Assert.True(viewer.Wait(() => Xvnc.Near(viewer.Pixel(100, 100), Color.Red)));
                 viewer.Control.DisplayUpdatesEnabled = false;
                 Xvnc.Run("xsetroot", "-solid blue");
                 viewer.Pump(1000);
