@@ -232,9 +232,9 @@ namespace EldaLio.VNCViewerControl
             if (Clipboard.ContainsText())
             {
                 string text = Clipboard.GetText();
-                // Text is sent only when it differs from the last text sent, so repeated polling
-                // does not resend it. Clearing lastClipboardText when the clipboard has no text
-                // means the same text copied again is sent again.
+                // Text is sent only when it differs from the last text sent or received, so
+                // repeated polling does not resend it. Clearing lastClipboardText when the
+                // clipboard has no text means the same text copied again is sent again.
                 if (text != lastClipboardText)
                 {
                     viewer.SendClientCutText(text);
@@ -620,7 +620,17 @@ namespace EldaLio.VNCViewerControl
         private delegate void ServerCutTextDelegate(string text);
         private void serverCutText(string text)
         {
-            Clipboard.SetText(text);
+            // The clipboard takes no empty text, so empty text from the server clears it. The text
+            // is kept as the last one sent, so CheckLocalClipboard does not send it back.
+            if (text.Length == 0)
+            {
+                Clipboard.Clear();
+            }
+            else
+            {
+                Clipboard.SetText(text);
+            }
+            lastClipboardText = text;
         }
 
         private void RotationCallback(IVNCViewerEvents sender, VNCRotation rotation)
