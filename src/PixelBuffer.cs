@@ -81,7 +81,7 @@ namespace EldaLio.VNCViewerControl
         public unsafe PixelBuffer(VNCViewerControl control,
                                   PixelBuffer other,
                                   Size size)
-            : this(other.control, (ViewerPixelFormat)other.bitmap.PixelFormat, size)
+            : this(control, (ViewerPixelFormat)other.bitmap.PixelFormat, size)
         {
             Rectangle rectangle = new Rectangle(0, 0,
                                                 Math.Min(bitmap.Size.Width,
@@ -98,7 +98,9 @@ namespace EldaLio.VNCViewerControl
             byte* bDataPtr = (byte*)bData.Scan0.ToPointer();
             // Rows are copied one at a time, each pointer moving by its own Stride, because a
             // stride can include padding and differs between the two widths.
-            int rowLength = rectangle.Width * bytesPerPixel;
+            // The length comes from the bitmap's own format, which is 32-bit when 16-bit pixels are
+            // widened.
+            int rowLength = rectangle.Width * (Image.GetPixelFormatSize(bitmap.PixelFormat) / 8);
             for(int i = 0; i < rectangle.Height; i++)
             {
                 for(int j = 0; j < rowLength; j++)
@@ -123,6 +125,11 @@ namespace EldaLio.VNCViewerControl
             {
                 bitmap.Dispose();
                 bitmap = null;
+            }
+            if (rotatedBitmap != null)
+            {
+                rotatedBitmap.Dispose();
+                rotatedBitmap = null;
             }
         }
 

@@ -31,6 +31,10 @@ namespace EldaLio.VNCViewerControl.Tests
                 byte[] text = Encoding.ASCII.GetBytes("from the server");
                 peer.Send(Peer.Bytes(3, 0, 0, 0, 0, 0, 0, text.Length).Concat(text).ToArray());
                 Assert.True(viewer.Wait(() => Clipboard.GetText() == "from the server"));
+
+                // Empty text from the server empties the clipboard.
+                peer.Send(Peer.Bytes(3, 0, 0, 0, 0, 0, 0, 0));
+                Assert.True(viewer.Wait(() => !Clipboard.ContainsText()));
             }
         }
 
@@ -48,6 +52,7 @@ namespace EldaLio.VNCViewerControl.Tests
                 Assert.True(viewer.Wait(() => viewer.Picture.Image.Size == new Size(30, 40)));
                 Assert.Equal(Color.Red.ToArgb(), viewer.Pixel(28, 3).ToArgb());
                 Assert.Equal(Color.Blue.ToArgb(), viewer.Pixel(0, 0).ToArgb());
+                Assert.Equal(Color.Blue.ToArgb(), viewer.Pixel(29, 39).ToArgb());
                 // The whole desktop is asked for again.
                 Assert.True(viewer.Wait(() => peer.Messages(3).Count(m => m[0] == 0) >= 2));
 
