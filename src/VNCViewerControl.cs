@@ -752,8 +752,8 @@ namespace EldaLio.VNCViewerControl
                 // go below zero or beyond the box.
                 r.X = Math.Max((int)(r.X * scaleWidth) - 1, 0);
                 r.Y = Math.Max((int)(r.Y * scaleWidth) - 1, 0);
-                r.Width = Math.Min((int)Math.Ceiling((r.Width * scaleWidth)) + 2, pixelBufferPictureBox.Width);
-                r.Height = Math.Min((int)Math.Ceiling((r.Height * scaleWidth)) + 2, pixelBufferPictureBox.Height);
+                r.Width = Math.Min((int)Math.Ceiling(r.Width * scaleWidth) + 2, pixelBufferPictureBox.Width);
+                r.Height = Math.Min((int)Math.Ceiling(r.Height * scaleWidth) + 2, pixelBufferPictureBox.Height);
             }
             pixelBufferPictureBox.Invalidate(r);
         }
@@ -888,7 +888,7 @@ namespace EldaLio.VNCViewerControl
             private const int WM_KEYUP = 0x101;
             private const int WM_SYSKEYDOWN = 0x0104;
             private const int WM_SYSKEYUP = 0x0105;
-            private const int WM_VK_F8 = 0x77;
+            private const int VK_F8 = 0x77;
 
             private VNCViewerControl viewerControl;
 
@@ -911,7 +911,7 @@ namespace EldaLio.VNCViewerControl
                     if (viewerControl.relativePointerMonitor)
                     {
                         if ((m.Msg == WM_KEYDOWN || m.Msg == WM_SYSKEYDOWN) &&
-                            (m.WParam.ToInt32() == WM_VK_F8))
+                            (m.WParam.ToInt32() == VK_F8))
                         {
                             viewerControl.ToggleRelativePointerMode();
                         }
@@ -930,7 +930,7 @@ namespace EldaLio.VNCViewerControl
                     if (result != uint.MaxValue)
                     {
                         // This is a known key
-                        VNCKeyEventType type = 0;
+                        VNCKeyEventType type = VNCKeyEventType.UP;
                         if ((m.Msg == WM_KEYDOWN) ||
                             (m.Msg == WM_SYSKEYDOWN))
                         {
