@@ -384,7 +384,7 @@ namespace EldaLio.VNCViewerControl
         VNCPointerDeviceButton buttonMask = MakeButtonMask(e.Button, true);
 
         // Prepare the up/down mask
-        VNCPointerDeviceButton upDown = (VNCPointerDeviceButton)0;
+        VNCPointerDeviceButton upDown = 0;
         int toScroll = e.Delta;
         if (toScroll > 0)
         {
@@ -464,10 +464,8 @@ namespace EldaLio.VNCViewerControl
 
           // In relative mode the offset from the image centre is returned instead of an absolute
           // position; at 800 by 600 a click at image point (410, 290) gives (10, -10).
-          Point newLocation2 = new Point(
+          return new Point(
               cursorLocation.X - centerImage.X, cursorLocation.Y - centerImage.Y);
-
-          return newLocation2;
       }
       else
       {
@@ -501,7 +499,7 @@ namespace EldaLio.VNCViewerControl
     /// </returns>
     private static VNCPointerDeviceButton MakeButtonMask(MouseButtons buttons, bool down)
     {
-        VNCPointerDeviceButton buttonMask = (VNCPointerDeviceButton)0;
+        VNCPointerDeviceButton buttonMask = 0;
 
         if ((buttons & MouseButtons.Left) != 0)
         {
@@ -690,7 +688,7 @@ namespace EldaLio.VNCViewerControl
         {
           // One factor from the width is used for both axes, which assumes the picture box scales
           // the image evenly.
-          double scale = (double)Image.Width / (double)Width;
+          double scale = (double)Image.Width / Width;
           p.X = (int)(p.X * scale);
           p.Y = (int)(p.Y * scale);
         }
