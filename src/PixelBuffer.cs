@@ -51,12 +51,12 @@ namespace EldaLio.VNCViewerControl
                 // becomes 255 and every other value becomes 0, with full alpha.
                 for (int i = 0; i < 8; i++)
                 {
-                    Color c = (Color)palette.Entries.GetValue(i);
-                    Color d = System.Drawing.Color.FromArgb(
+                    Color c = palette.Entries[i];
+                    Color d = Color.FromArgb(
                             255, c.R == 128 ? 255 : 0,
                                  c.G == 128 ? 255 : 0,
                                  c.B == 128 ? 255 : 0);
-                    palette.Entries.SetValue(d, i);
+                    palette.Entries[i] = d;
                 }
                 // Bitmap.Palette hands back a copy, so the edited palette only takes effect once
                 // it is assigned back.
@@ -300,7 +300,7 @@ namespace EldaLio.VNCViewerControl
             byte* bitmapData = LockRectangle(bitmap, rectangle, ImageLockMode.WriteOnly, out data);
 
             int j = 0;
-            fixed (byte* pixelData16 = &pixelData[0])
+            fixed (byte* pixelDataPtr = &pixelData[0])
             {
                 // render into the rotated rect
                 Rectangle rectRotatedRequested = new Rectangle(0, 0, rectRequested.Width, rectRequested.Height);
@@ -311,21 +311,21 @@ namespace EldaLio.VNCViewerControl
                         Point pointRotatedRequested = PixelBufferPixelBox.Rotate(new Point(h, v), rectRotatedRequested);
                         // p is a pixel index, so the stride is divided by the rendered pixel size.
                         // This assumes the stride is a whole number of pixels.
-                        int p = ((pointRotatedRequested.Y) * (data.Stride / (bytesPerPixelRendered))) + (pointRotatedRequested.X);
+                        int p = pointRotatedRequested.Y * (data.Stride / bytesPerPixelRendered) + pointRotatedRequested.X;
 
                         if (bytesPerPixelRendered > bytesPerPixel)
                         {
                             int pBytes = p *bytesPerPixelRendered;
 
                             // Source pixels are read little-endian, low byte first.
-                            ushort temp16 = (ushort)(pixelData16[j] | (pixelData16[j + 1] << 8));
+                            ushort temp16 = (ushort)(pixelDataPtr[j] | (pixelDataPtr[j + 1] << 8));
 
                             uint b32 = convertRGB16to32(temp16);
 
                             bitmapData[pBytes++] = (byte)((b32 & 0xFF000000) >> 24);
                             bitmapData[pBytes++] = (byte)((b32 & 0x00FF0000) >> 16);
                             bitmapData[pBytes++] = (byte)((b32 & 0x0000FF00) >> 8);
-                            bitmapData[pBytes++] = (byte)((b32 & 0x000000FF));
+                            bitmapData[pBytes++] = (byte)(b32 & 0x000000FF);
 
                             // j advances through pixelData in server order no matter where the
                             // rotated pixel lands.
@@ -333,10 +333,10 @@ namespace EldaLio.VNCViewerControl
                         }
                         else
                         {
-                            for (int i = 0; i < (bytesPerPixel); i++)
+                            for (int i = 0; i < bytesPerPixel; i++)
                             {
                                 int pBytes = p * bytesPerPixel+ i;
-                                bitmapData[pBytes] = pixelData16[j++];
+                                bitmapData[pBytes] = pixelDataPtr[j++];
                             }
                         }
                     }
@@ -458,7 +458,7 @@ namespace EldaLio.VNCViewerControl
 
             // cRowLength counts bitmap bytes at the rendered size. rowLength, below, counts bytes
             // at the source size.
-            cRowLength = (rectangle.Width) * bytesPerPixelRendered;
+            cRowLength = rectangle.Width * bytesPerPixelRendered;
 
             // The widened path reads 2 bytes per fill value and the direct path reads
             // bytesPerPixel bytes, so pixel must be at least that long.
@@ -473,7 +473,7 @@ namespace EldaLio.VNCViewerControl
             int rowLength = rectangle.Width * bytesPerPixel;
             fixed (byte* pixelPtr = &pixel[0])
             {
-                for(int i = 0; i < (rectangle.Height); i++)
+                for(int i = 0; i < rectangle.Height; i++)
                 {
                     int j = 0;
                     if (bytesPerPixelRendered > bytesPerPixel)
@@ -487,7 +487,7 @@ namespace EldaLio.VNCViewerControl
                             bitmapData[k++] = (byte)((b32 & 0xFF000000) >> 24);
                             bitmapData[k++] = (byte)((b32 & 0x00FF0000) >> 16);
                             bitmapData[k++] = (byte)((b32 & 0x0000FF00) >> 8);
-                            bitmapData[k++] = (byte)((b32 & 0x000000FF));
+                            bitmapData[k++] = (byte)(b32 & 0x000000FF);
 
                             j += 2;
                             // In the widened path bytesPerPixel is 2, so j returns to 0 after
@@ -500,7 +500,7 @@ namespace EldaLio.VNCViewerControl
                     }
                     else
                     {
-                        for(int k = 0; k < (rowLength); k++)
+                        for(int k = 0; k < rowLength; k++)
                         {
                             bitmapData[k] = pixelPtr[j];
                             // j wraps around to 0 after each pixel, so the pixel's bytes repeat
